@@ -10,6 +10,7 @@ namespace BraveLix
     {
         /// <summary>
         /// 应用程序主入口点
+        /// Windows Forms needs a single-threaded apartment on the UI thread.
         /// </summary>
         [STAThread]
         static void Main()

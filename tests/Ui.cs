@@ -1,0 +1,90 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+// 窗体测试共用一个 UI 线程上的消息队列，不能并行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BraveLix.Tests
+{
+    /// <summary>
+    /// 测试辅助：像 Program.Main 一样创建 MainForm，反射取私有控件，泵消息，关闭弹出的 MessageBox
+    /// </summary>
+    static class Ui
+    {
+        static Ui()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+
+        public static MainForm Open()
+        {
+            var form = new MainForm();
+            form.Show();
+            Pump(100);
+            return form;
+        }
+
+        public static T Get<T>(MainForm form, string field)
+        {
+            return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        public static void Pump(int ms)
+        {
+            Until(() => false, ms);
+        }
+
+        /// <summary>
+        /// 泵消息直到条件成立或超时，返回条件结果
+        /// </summary>
+        public static bool Until(Func<bool> done, int ms = 5000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (!done())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// 执行动作；其间弹出的 MessageBox 被关闭，返回其正文（没有弹出则为 null）
+        /// </summary>
+        public static string Dismiss(Action action)
+        {
+            string text = null;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in new ArrayList(Application.OpenForms))
+                {
+                    if (f.GetType().Name != "MessageBoxForm") continue;
+                    text = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                    f.Close();
+                }
+            };
+            timer.Start();
+            try
+            {
+                action();
+                Pump(100);
+            }
+            finally
+            {
+                timer.Dispose();
+            }
+            return text;
+        }
+
+        public static string Click(MainForm form, string button)
+        {
+            return Dismiss(() => Get<Button>(form, button).PerformClick());
+        }
+    }
+}
