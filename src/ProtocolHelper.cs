@@ -87,12 +87,12 @@ namespace BraveLix
 
         public static bool VerifyChecksum(byte[] frame)
         {
-            // Only length and the start and end markers are checked here; the checksum byte itself
-            // is not compared.
+            // Length, the start and end markers, and the checksum byte before the end byte, which
+            // covers the same span that BuildSetCommand sums.
             if (frame == null || frame.Length < FrameLength) return false;
             if (frame[0] != StartByte || frame[frame.Length - 1] != EndByte) return false;
 
-            return true;
+            return frame[frame.Length - 2] == CalculateChecksum(frame, 0, frame.Length - 2);
         }
 
         public static bool ParseReadResponse(byte[] frame, out DeviceConfig config)
@@ -172,10 +172,10 @@ namespace BraveLix
             if (buffer.Count < FrameLength)
                 return false;
 
-            // The frame ends at the first end byte; an end-byte value inside the payload shortens
-            // the frame, and the parser then rejects it.
-            frame = buffer.GetRange(0, endIdx + 1).ToArray();
-            buffer.RemoveRange(0, endIdx + 1);
+            // A full frame is FrameLength bytes; an end-byte value inside the payload does not
+            // shorten it.
+            frame = buffer.GetRange(0, FrameLength).ToArray();
+            buffer.RemoveRange(0, FrameLength);
             return true;
         }
 

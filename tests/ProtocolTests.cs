@@ -67,6 +67,9 @@ namespace BraveLix.Tests
             byte[] badEnd = (byte[])frame.Clone();
             badEnd[42] = 0x5C;
             Assert.False(ProtocolHelper.ParseReadResponse(badEnd, out _));
+            byte[] corrupted = (byte[])frame.Clone();
+            corrupted[27] ^= 0x01;
+            Assert.False(ProtocolHelper.ParseReadResponse(corrupted, out _));
         }
 
         [Fact]
@@ -96,6 +99,22 @@ namespace BraveLix.Tests
             Assert.True(ProtocolHelper.TryExtractFrame(buffer, out byte[] whole));
             Assert.Equal(frame, whole);
             Assert.Empty(buffer);
+        }
+
+        [Fact]
+        public void EndByteInsideFrameIsExtractedWhole()
+        {
+            DeviceConfig cfg = SampleConfig();
+            cfg.ReadInterval = 91;
+            cfg.CleanupTimeout = 0x5B;
+            var buffer = new List<byte>(ProtocolHelper.BuildSetCommand(cfg)) { 0xAA, 0x00 };
+
+            Assert.True(ProtocolHelper.TryExtractFrame(buffer, out byte[] frame));
+            Assert.Equal(43, frame.Length);
+            Assert.True(ProtocolHelper.ParseReadResponse(frame, out DeviceConfig back));
+            Assert.Equal(91, back.ReadInterval);
+            Assert.Equal(0x5B, back.CleanupTimeout);
+            Assert.Equal(new byte[] { 0xAA, 0x00 }, buffer);
         }
 
         [Fact]
