@@ -18,6 +18,7 @@ namespace BraveLix.Tests
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Stubs.EventPump.Start();
         }
 
         public static MainForm Open()
@@ -85,6 +86,30 @@ namespace BraveLix.Tests
         public static string Click(MainForm form, string button)
         {
             return Dismiss(() => Get<Button>(form, button).PerformClick());
+        }
+
+        /// <summary>
+        /// 选中集线器替身的串口（stubs/hub-line.sh 设 HUB_PORT），按给定参数打开
+        /// </summary>
+        public static void OpenHubPort(MainForm form, string baud = "9600", string dataBits = "8", string parity = "Odd")
+        {
+            Get<ComboBox>(form, "cmbPortName").Text = Environment.GetEnvironmentVariable("HUB_PORT");
+            Get<ComboBox>(form, "cmbBaudRate").Text = baud;
+            Get<ComboBox>(form, "cmbDataBits").Text = dataBits;
+            Get<ComboBox>(form, "cmbParity").Text = parity;
+            Assert.Null(Click(form, "btnOpenPort"));
+        }
+
+        /// <summary>
+        /// 点击按钮并等待接收区出现给定文字
+        /// </summary>
+        public static string ClickAndWait(MainForm form, string button, string expected)
+        {
+            RichTextBox rtbReceive = Get<RichTextBox>(form, "rtbReceive");
+            Assert.Null(Click(form, button));
+            Until(() => rtbReceive.Text.Contains(expected));
+            Assert.Contains(expected, rtbReceive.Text);
+            return rtbReceive.Text;
         }
     }
 }
