@@ -1,3 +1,4 @@
+// 集线器替身（设备的替身，不属于程序本身），见 README 的 Stubs 一节
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+// 串口事件泵替身（补 Mono 不触发的 DataReceived，不属于程序本身），见 README 的 Stubs 一节
 using System;
 using System.Collections;
 using System.IO.Ports;

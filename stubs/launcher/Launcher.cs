@@ -1,3 +1,4 @@
+// 启动器替身（不属于程序本身），见 README 的 Stubs 一节
 using System;
 
 namespace BraveLix.Stubs
