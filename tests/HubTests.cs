@@ -18,11 +18,11 @@ namespace BraveLix.Tests
         /// <summary>
         /// 集线器替身出厂时持有的参数帧
         /// </summary>
-        private static string DefaultReplyHex()
+        private static byte[] DefaultReply()
         {
             var cfg = new DeviceConfig();
             cfg.Version = "1.0.1";
-            return ProtocolHelper.BytesToHexString(ProtocolHelper.BuildSetCommand(cfg));
+            return ProtocolHelper.BuildSetCommand(cfg);
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace BraveLix.Tests
 
                 Ui.OpenHubPort(form);
                 string text = Ui.ClickAndWait(form, "btnSearch", "读取成功");
-                Assert.Contains("[接收] " + DefaultReplyHex(), text);
+                Assert.Contains("[接收] " + ProtocolHelper.BytesToHexString(DefaultReply()), text);
                 Assert.Equal("1.0.1", Ui.Get<TextBox>(form, "txtVersion").Text);
             }
         }
@@ -171,7 +171,7 @@ namespace BraveLix.Tests
                 Ui.OpenHubPort(form);
 
                 rtbSend.Text = "aa5b";
-                string text = Ui.ClickAndWait(form, "btnSend", "[接收] " + DefaultReplyHex());
+                string text = Ui.ClickAndWait(form, "btnSend", "[接收] " + ProtocolHelper.BytesToHexString(DefaultReply()));
                 Assert.Contains("[发送] AA 5B", text);
 
                 rtbSend.Text = "AA 5";
@@ -197,9 +197,7 @@ namespace BraveLix.Tests
                 Ui.Get<CheckBox>(form, "chkReceiveHex").Checked = false;
                 Ui.Get<RichTextBox>(form, "rtbSend").Text = "AA 5B";
 
-                var cfg = new DeviceConfig();
-                cfg.Version = "1.0.1";
-                string expected = Encoding.ASCII.GetString(ProtocolHelper.BuildSetCommand(cfg)).Replace("\0", "");
+                string expected = Encoding.ASCII.GetString(DefaultReply()).Replace("\0", "");
                 string text = Ui.ClickAndWait(form, "btnSend", "1.0.1");
                 Assert.Contains("[接收] " + expected, text);
             }

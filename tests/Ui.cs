@@ -40,18 +40,16 @@ namespace BraveLix.Tests
         }
 
         /// <summary>
-        /// 泵消息直到条件成立或超时，返回条件结果
+        /// 泵消息直到条件成立或超时
         /// </summary>
-        public static bool Until(Func<bool> done, int ms = 5000)
+        public static void Until(Func<bool> done, int ms = 5000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done())
+            while (!done() && DateTime.Now < end)
             {
-                if (DateTime.Now > end) return false;
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(10);
             }
-            return true;
         }
 
         /// <summary>
