@@ -33,6 +33,8 @@ namespace BraveLix
         /// timeout.
         /// </summary>
         private System.Threading.Timer _responseTimer;
+        // 等待响应的发送逐个进行，防止后一个覆盖前一个的 _pendingResponse
+        private readonly object _requestLock = new object();
 
         // 接收区最大总行数
         private const int MaxReceiveLines = 5000;
@@ -537,8 +539,7 @@ namespace BraveLix
                 {
                     // Hands the frame to any waiting SendBytesAsync before display; TrySetResult
                     // is a no-op if the timeout already completed it.
-                    if (_pendingResponse != null)
-                        _pendingResponse.TrySetResult(frame);
+                    _pendingResponse?.TrySetResult(frame);
 
                     // NUL characters are removed from the text view. The hex view keeps every
                     // byte.
@@ -594,6 +595,8 @@ namespace BraveLix
             // Runs on a pool thread so that waiting for the response never blocks the UI thread.
             Task.Run(() =>
             {
+                bool waiting = waitForResponse && onResponse != null;
+                if (waiting) Monitor.Enter(_requestLock);
                 try
                 {
                     if (!_serialPort.IsOpen) return;
@@ -637,6 +640,10 @@ namespace BraveLix
                 {
                     this.BeginInvoke(new Action(() =>
                         AppendReceive($"[发送错误] {ex.Message}\r\n", Color.Red)));
+                }
+                finally
+                {
+                    if (waiting) Monitor.Exit(_requestLock);
                 }
             });
         }

@@ -158,6 +158,12 @@ namespace BraveLix.Tests
                 maxPacketLen.Value = 70;
                 Ui.Get<RichTextBox>(form, "rtbReceive").Clear();
                 Ui.ClickAndWait(form, "btnSetConfig", "设置成功");
+
+                // 读取后紧接着设置：各自等到自己的回复
+                Ui.Get<RichTextBox>(form, "rtbReceive").Clear();
+                Ui.Get<Button>(form, "btnReadConfig").PerformClick();
+                string text = Ui.ClickAndWait(form, "btnSetConfig", "设置成功，设备回复：AA 00 5B");
+                Assert.Contains("读取成功", text);
             }
         }
 
