@@ -375,7 +375,7 @@ namespace BraveLix
 
             // Five rows in a fixed order: index 0 is the slave port and indexes 1 to 4 are master
             // ports 1 to 4, matching the control arrays.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ProtocolHelper.PortCount; i++)
             {
                 config.Ports[i].PortIndex = (byte)i;
                 // Unparseable text falls back to 9600 baud and 8 data bits rather than failing.
@@ -398,7 +398,7 @@ namespace BraveLix
 
         private void FillConfigToUI(DeviceConfig config)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ProtocolHelper.PortCount; i++)
             {
                 SetComboText(cmbPortBaudRate[i], config.Ports[i].BaudRate.ToString());
                 SetComboText(cmbPortDataBits[i], config.Ports[i].DataBits.ToString());
@@ -870,17 +870,17 @@ namespace BraveLix
             }
 
             string[] ports5 = { "从 站 口", "主站口1", "主站口2", "主站口3", "主站口4" };
-            this.cmbPortBaudRate = new ComboBox[5];
-            this.cmbPortDataBits = new ComboBox[5];
-            this.cmbPortParity   = new ComboBox[5];
-            this.cmbPortStopBits = new ComboBox[5];
+            this.cmbPortBaudRate = new ComboBox[ProtocolHelper.PortCount];
+            this.cmbPortDataBits = new ComboBox[ProtocolHelper.PortCount];
+            this.cmbPortParity   = new ComboBox[ProtocolHelper.PortCount];
+            this.cmbPortStopBits = new ComboBox[ProtocolHelper.PortCount];
 
             string[] baudItems2   = { "1200", "2400", "4800", "9600", "19200", "38400", "57600", "115200" };
             string[] dataItems2   = { "5", "6", "7", "8" };
             string[] parityItems2 = { "None", "Even", "Odd" };
             string[] stopItems2   = { "1", "1.5", "2" };
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ProtocolHelper.PortCount; i++)
             {
                 int rowY = 44 + i * 30;
 
