@@ -27,12 +27,11 @@ namespace BraveLix
         private readonly object    _bufferLock     = new object();
 
         // 异步响应等待
-        private TaskCompletionSource<byte[]> _pendingResponse;
         /// <summary>
         /// Set by a waiting send and completed either by a received frame or by that send's
         /// timeout.
         /// </summary>
-        private System.Threading.Timer _responseTimer;
+        private TaskCompletionSource<byte[]> _pendingResponse;
         // 等待响应的发送逐个进行，防止后一个覆盖前一个的 _pendingResponse
         private readonly object _requestLock = new object();
 
